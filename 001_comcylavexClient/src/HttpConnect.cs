@@ -104,6 +104,7 @@ namespace com.cylavex.Client
 				stream.Write (encodedData, 0, encodedData.Length);
 			}
 			catch (Exception ex) {
+				SSAProxyUtil.ReportError(ex);
 				// The cause is folded into the message text, not kept as an inner exception.
 				throw new Exception ("Error in setting post data to stream" + ex.Message);
 			} finally {
@@ -128,7 +129,14 @@ namespace com.cylavex.Client
 				);
 
 			// Get response
-			HttpWebResponse response = (HttpWebResponse) request.GetResponse();
+			HttpWebResponse response;
+			try {
+				response = (HttpWebResponse) request.GetResponse();
+			}
+			catch (Exception ex) {
+				SSAProxyUtil.ReportError(ex);
+				throw;
+			}
 
 			// Data
 			string charset = String.IsNullOrEmpty(response.CharacterSet) ? FallbackCharset : response.CharacterSet;

@@ -58,14 +58,13 @@ namespace com.cylavex.Client {
 			
 			string payInitTtl = ctx.config.GetAttribute ("PAYINITTTL");
 			if (payInitTtl == null || payInitTtl.Length == 0) {
-				// This value is not read afterwards; the expiration below is always one day from
-				// local time.
+				// The offer's lifetime in seconds when the configuration sets none.
 				payInitTtl = "84600";
 			}
 			DateTime expirationDate = DateTime.Now;
-			// One day is 1 day, 0 hours, 0 minutes, 0 seconds. The expiration is local time
-			// written as "yyyyMMdd HH:mm:ss".
-			TimeSpan expirationOffset = new TimeSpan(1,0,0,0);
+			// The expiration lies PAYINITTTL seconds ahead, local time written as
+			// "yyyyMMdd HH:mm:ss".
+			TimeSpan expirationOffset = TimeSpan.FromSeconds(Double.Parse(payInitTtl));
 			expirationDate = expirationDate + expirationOffset;
 			msg.SetAttribute ("EXPIRATION", expirationDate.ToString("yyyyMMdd HH:mm:ss"));
 			

@@ -121,8 +121,8 @@ namespace com.cylavex.Client.Executable {
     }
 
     /// <summary>
-    /// -conf needs path, server URL, username and password. Attributes are parsed so that -a
-    /// triples are accepted on the command line.
+    /// -conf needs path, server URL, username and password. The -a pairs are then set as default
+    /// attributes, as -attr does.
     /// </summary>
     private void Configure(String[] args) {
       Parameter[] needed = new Parameter[]{ path, serverURL, username, password };
@@ -134,6 +134,26 @@ namespace com.cylavex.Client.Executable {
       cs.SetConfiguration(path.data);
 
       cs.Reconfigure(serverURL.data, username.data, password.data);
+      SetDefaultAttributes(cs, attributes);
+    }
+
+    /// <summary>
+    /// -attr sets each -a pair in default.xml of the configuration at --path.
+    /// </summary>
+    private void SetAttributes(String[] args) {
+      Parameter[] needed = new Parameter[]{ path };
+      Parameter[] attributes = new Parameter[50];
+      ParseArguments(args, needed, null, attributes);
+
+      ConfigurationSetup cs = new ConfigurationSetup();
+      cs.SetConfiguration(path.data);
+      SetDefaultAttributes(cs, attributes);
+    }
+
+    private void SetDefaultAttributes(ConfigurationSetup cs, Parameter[] attributes) {
+      for(int i=0; i < attributes.Length; i++)
+        if(attributes[i].name != null)
+          cs.SetAttribute("default.xml", attributes[i].name, attributes[i].data);
     }
 
     /// <summary>
@@ -524,12 +544,13 @@ namespace com.cylavex.Client.Executable {
     [STAThread]
     public static void Main(String[] args) {
 
-      // Every exception from the commands ends here and is printed as a single "Error:" line. The
-      // process exit code is not set on this path.
+      // Every exception from the commands ends here and is printed as a single "Error:" line, with
+      // exit code 2.
       try {
         if(args.Length == 0) {
           Console.WriteLine("Error: not enough parameters specified;");
           Console.WriteLine("type cylavex -h to view usage\r\n");
+          Environment.ExitCode = 1;
           return;
         }
 
@@ -545,6 +566,11 @@ namespace com.cylavex.Client.Executable {
         // the whole args array is passed on.
         if(args[0].Equals("-conf")) {
           exe.Configure(args);
+          return;
+        }
+
+        if(args[0].Equals("-attr")) {
+          exe.SetAttributes(args);
           return;
         }
 
@@ -584,14 +610,19 @@ namespace com.cylavex.Client.Executable {
           return;
         }
 
-        // An unknown command falls through every branch and ends without any output.
         if(args[0].Equals("-version")) {
           exe.ShowVersion();
           return;
         }
 
+        // An unknown command falls through every branch to here.
+        Console.WriteLine("Error: unknown option " + args[0] + ";");
+        Console.WriteLine("type cylavex -h to view usage\r\n");
+        Environment.ExitCode = 1;
+
       } catch (Exception ex) {
         Console.WriteLine("Error: " + ex.Message + "\r\n");
+        Environment.ExitCode = 2;
       }
     }
   }

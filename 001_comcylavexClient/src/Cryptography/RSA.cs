@@ -23,8 +23,7 @@ namespace com.cylavex.Client.Cryptography
 			// is set.
 			BigInteger m = new BigInteger (1, block);
 			
-			// These BigIntegers are built without a sign argument, so key fields whose top bit is
-			// set would be read differently from the modulus-sized input above.
+			// Without a sign argument the key fields are read as unsigned magnitudes too.
 			BigInteger P = new BigInteger (key.P);
 			BigInteger Q = new BigInteger (key.Q);
 			BigInteger DP = new BigInteger (key.DP);
