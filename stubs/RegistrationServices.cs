@@ -17,14 +17,13 @@ namespace System.Runtime.InteropServices
 			bool found = false;
 			foreach (Type type in ComClasses(assembly))
 			{
-				string progId = ((ProgIdAttribute) Attribute.GetCustomAttribute(type, typeof(ProgIdAttribute))).Value;
-				using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(progId + "\\CLSID"))
+				using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(ProgId(type) + "\\CLSID"))
 				{
 					key.SetValue("", ClassId(type));
 				}
 				using (RegistryKey key = Registry.ClassesRoot.CreateSubKey("CLSID\\" + ClassId(type) + "\\ProgId"))
 				{
-					key.SetValue("", progId);
+					key.SetValue("", ProgId(type));
 				}
 				using (RegistryKey key = Registry.ClassesRoot.CreateSubKey("CLSID\\" + ClassId(type) + "\\InprocServer32"))
 				{
@@ -46,7 +45,7 @@ namespace System.Runtime.InteropServices
 			bool found = false;
 			foreach (Type type in ComClasses(assembly))
 			{
-				Registry.ClassesRoot.DeleteSubKeyTree(((ProgIdAttribute) Attribute.GetCustomAttribute(type, typeof(ProgIdAttribute))).Value, false);
+				Registry.ClassesRoot.DeleteSubKeyTree(ProgId(type), false);
 				Registry.ClassesRoot.DeleteSubKeyTree("CLSID\\" + ClassId(type), false);
 				found = true;
 			}
@@ -62,6 +61,11 @@ namespace System.Runtime.InteropServices
 					yield return type;
 				}
 			}
+		}
+
+		private static string ProgId(Type type)
+		{
+			return ((ProgIdAttribute) Attribute.GetCustomAttribute(type, typeof(ProgIdAttribute))).Value;
 		}
 
 		private static string ClassId(Type type)
