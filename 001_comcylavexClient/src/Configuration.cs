@@ -40,6 +40,10 @@ namespace com.cylavex.Client
 				{
 					path = (string)key.GetValue("Install", "");
 				}
+				if (key != null)
+				{
+					key.Close();
+				}
 
 			} 
 			catch (Exception) 
@@ -55,7 +59,7 @@ namespace com.cylavex.Client
 		}
 
 		public string Path { get { return path; } 
-			set { path = value; if (path.Length==0) { path=GetDefaultPath(); }}}
+			set { path = value; if (String.IsNullOrEmpty(path)) { path=GetDefaultPath(); }}}
 
 		public void OpenConfiguration()
 		{

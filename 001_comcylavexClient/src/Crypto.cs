@@ -78,6 +78,11 @@ namespace com.cylavex.Client
 			// decrypt signature (decoding PKCS #1 block)
 			byte[] Pkcs = Cryptography.PKCS1.DecodeBlock(signature, RSApublicKey);
 
+			// the signed block holds the hash alone
+			if (Pkcs.Length != hash.Length)
+			{
+				return false;
+			}
 			for (int i=0; i<hash.Length; i++)
 			{
 				if (Pkcs[i] != hash[i]) 

@@ -75,8 +75,14 @@ namespace com.cylavex.Client
 		public void UpdateFile(string filename, string data)
 		{
 			StreamWriter writer = new StreamWriter(config.Path + "\\" + filename);
-			writer.Write(data);
-			writer.Close();
+			try
+			{
+				writer.Write(data);
+			}
+			finally
+			{
+				writer.Close();
+			}
 		}
 
 		//

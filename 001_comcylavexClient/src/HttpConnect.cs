@@ -141,8 +141,12 @@ namespace com.cylavex.Client
 			// Data
 			string charset = String.IsNullOrEmpty(response.CharacterSet) ? FallbackCharset : response.CharacterSet;
 			StreamReader sr = new StreamReader (response.GetResponseStream(), Encoding.GetEncoding(charset));
-			string result = sr.ReadToEnd();
-			sr.Close();
+			string result;
+			try {
+				result = sr.ReadToEnd();
+			} finally {
+				sr.Close();
+			}
 			
 			// Write response as trace
 			Trace.WriteLine (

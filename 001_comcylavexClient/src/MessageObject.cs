@@ -342,12 +342,12 @@ namespace com.cylavex.Client
 			string requestUrl = null;
 			
 			// The query string uses ACCOUNTID when there is one and falls back to USERNAME
-			// otherwise. The values are inserted without URL encoding.
+			// otherwise. The values are URL encoded.
 			if (String.IsNullOrEmpty(accountId)) {
-				requestUrl = String.Format("?MSGTYPE={0}&MSG_GUID={1}&USERNAME={2}", msgType, objectId, username);
+				requestUrl = String.Format("?MSGTYPE={0}&MSG_GUID={1}&USERNAME={2}", msgType, objectId, Codec.UrlEncode(username));
 			}
 			else {
-				requestUrl = String.Format("?MSGTYPE={0}&MSG_GUID={1}&ACCOUNTID={2}", msgType, objectId, accountId);
+				requestUrl = String.Format("?MSGTYPE={0}&MSG_GUID={1}&ACCOUNTID={2}", msgType, objectId, Codec.UrlEncode(accountId));
 			}
 			return requestUrl;
 		}

@@ -322,7 +322,11 @@ namespace com.cylavex.Client.Executable {
 
     private void LoadObject(MessageObject msg, String filename) {
       StreamReader reader = new StreamReader(filename);
-      msg.LoadXml(reader.ReadToEnd());
+      try {
+        msg.LoadXml(reader.ReadToEnd());
+      } finally {
+        reader.Close();
+      }
     }
 
     /// <summary>
@@ -330,8 +334,11 @@ namespace com.cylavex.Client.Executable {
     /// </summary>
     private void SaveObject(MessageObject msg, String filename) {
       StreamWriter writer = new StreamWriter(filename);
-      writer.Write(msg.Xml());
-      writer.Close();
+      try {
+        writer.Write(msg.Xml());
+      } finally {
+        writer.Close();
+      }
     }
 
     private void PrintObject(MessageObject msg) {

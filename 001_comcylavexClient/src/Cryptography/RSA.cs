@@ -23,12 +23,12 @@ namespace com.cylavex.Client.Cryptography
 			// is set.
 			BigInteger m = new BigInteger (1, block);
 			
-			// Without a sign argument the key fields are read as unsigned magnitudes too.
-			BigInteger P = new BigInteger (key.P);
-			BigInteger Q = new BigInteger (key.Q);
-			BigInteger DP = new BigInteger (key.DP);
-			BigInteger DQ = new BigInteger (key.DQ);
-			BigInteger QInv = new BigInteger (key.InverseQ);
+			// The key fields are unsigned magnitudes, so they get the sign argument 1 too.
+			BigInteger P = new BigInteger (1, key.P);
+			BigInteger Q = new BigInteger (1, key.Q);
+			BigInteger DP = new BigInteger (1, key.DP);
+			BigInteger DQ = new BigInteger (1, key.DQ);
+			BigInteger QInv = new BigInteger (1, key.InverseQ);
 			
 			// Compute m1 = cP = c mod p and m2 = cQ = c mod q
 			BigInteger m1 = m.remainder (P).modPow (DP, P);
@@ -73,8 +73,8 @@ namespace com.cylavex.Client.Cryptography
 		{			
 			// convert from raw data to byte array
 			BigInteger paddedInput = new BigInteger (1, data);
-			BigInteger modulus = new BigInteger (key.Modulus);
-			BigInteger exponent = new BigInteger (key.Exponent);
+			BigInteger modulus = new BigInteger (1, key.Modulus);
+			BigInteger exponent = new BigInteger (1, key.Exponent);
 			
 			// decrypt...
 			byte[] encodedResult = paddedInput.modPow (exponent, modulus).toByteArray();

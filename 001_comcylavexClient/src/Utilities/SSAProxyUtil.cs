@@ -123,7 +123,7 @@ namespace com.cylavex.Client.Utilities
 				//check if GetProxy was called at least once
 				if (!proxyIsSet)
 				{
-					debugMessage = string.Format("A component wanted to report a proxy error, but GetProxy was never called. GetProxy must be called when using the ReportError function.{0}The following is the exception that was tried to be reported:", Environment.NewLine);
+					debugMessage = string.Format("A component wanted to report a proxy error, but GetProxy was never called. GetProxy must be called when using the ReportError function.{0}The following is the exception that was tried to be reported:{0}{1}", Environment.NewLine, ex);
 
 					Trace.WriteLine(debugMessage);
 					return;
@@ -184,8 +184,8 @@ namespace com.cylavex.Client.Utilities
 				// Errors that do not come from the proxy are dropped silently.
 				if(isProxyError)
 				{
-					StringBuilder sb = new StringBuilder(); 
-					sb.Append("ResponseContent: ").Append(proxyResponseContent); 
+					StringBuilder sb = new StringBuilder(debugMessage); 
+					sb.Append(" ResponseContent: ").Append(proxyResponseContent); 
 					sb.Append(" ProxInfo: ").Append(GetProxyInfo()); 
 					sb.Append(" Webexception: ").Append(firstWe.ToString()); 
 					Trace.WriteLine(sb.ToString()); 
