@@ -55,9 +55,8 @@ namespace com.cylavex.Client
 			// sign hash with PKCS #1 sign method
 			// equivalent to the encrypt method
 			byte[] Pkcs = Cryptography.PKCS1.EncodeBlock(hash, RSAprivateKey);
-			string Pkcs_ = Codec.ByteArrayToHex(Pkcs);
 			// convert byte array to hex
-			return Pkcs_;
+			return Codec.ByteArrayToHex(Pkcs);
 		}
 
 		public bool Verify (string data, string hexPublicKey, string hexSignature)

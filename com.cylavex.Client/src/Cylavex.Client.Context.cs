@@ -359,7 +359,6 @@ namespace com.cylavex.Client
 			ImportKey(keyId);
 			UpdateProgressBar(80);
 
-			string version = config.GetAttribute("VERSION");
 			string CID = config.GetAttribute("CUSTOMERID");
 
 			string hostKeyId = "0-" + CID + "-" + 
@@ -380,7 +379,6 @@ namespace com.cylavex.Client
 		}
 		public string SignData (string data, string keyId)
 		{
-			string signature = "";
 			// key is located in keys/private/KEYID
 			string keyFileName = @"keys\private\" + keyId;
 			string keyPrivate = LoadFile(keyFileName);
@@ -389,13 +387,11 @@ namespace com.cylavex.Client
 				throw new Exception("SignData: Cannot load private key " + keyId);
 			}
 			Crypto cryptoObj = new Crypto();
-			signature = cryptoObj.Sign(data, keyPrivate);
-			return signature;
+			return cryptoObj.Sign(data, keyPrivate);
 		}
 
 		public bool VerifyData(string data, string keyId, string signature)
 		{
-			bool valid = false;
 			// key is located in keys/public/KEYID
 			string keyFileName = @"keys\public\" + keyId;
 			string keyPublic = LoadFile(keyFileName);
@@ -404,8 +400,7 @@ namespace com.cylavex.Client
 				throw new Exception("VerifyData: Cannot load public key " + keyId);
 			}
 			Crypto cryptoObj = new Crypto();
-			valid = cryptoObj.Verify(data, keyPublic, signature);
-			return valid;
+			return cryptoObj.Verify(data, keyPublic, signature);
 		}
 
 

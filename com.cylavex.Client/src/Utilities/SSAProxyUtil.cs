@@ -61,7 +61,6 @@ namespace com.cylavex.Client.Utilities
 			addr = conf.GetAttribute("PROXYADDRESS");
 			username = conf.GetAttribute("PROXYUSERNAME");
 			pw = conf.GetAttribute("PROXYPASSWORD");
-			useDefaultCredentials = false;
 			string useProxyStr = conf.GetAttribute("USEPROXY");
 			string useDefaultCredStr = conf.GetAttribute("USEDEFAULTCREDENTIALS");
 			try
@@ -219,8 +218,7 @@ namespace com.cylavex.Client.Utilities
 			} 
 			// Needs a proxy with an address. It is only called after the null check on proxy in
 			// ReportError.
-			string proxInfo = string.Format("Proxy Information: Host '{0}', Port '{1}', UserName '{2}', UseDefaultCredentials '{3}', ByPassOnLocal '{4}'{5}The Password is not logged for security reasons.", this.proxy.Address.Host, this.proxy.Address.Port, user, this.proxy.UseDefaultCredentials, this.proxy.BypassProxyOnLocal, Environment.NewLine); 
-			return proxInfo; 
+			return string.Format("Proxy Information: Host '{0}', Port '{1}', UserName '{2}', UseDefaultCredentials '{3}', ByPassOnLocal '{4}'{5}The Password is not logged for security reasons.", this.proxy.Address.Host, this.proxy.Address.Port, user, this.proxy.UseDefaultCredentials, this.proxy.BypassProxyOnLocal, Environment.NewLine); 
 		}
 		
 		/// <summary>
