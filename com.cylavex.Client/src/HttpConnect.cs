@@ -14,12 +14,12 @@ namespace com.cylavex.Client
 	{
 		private const string FallbackCharset = "iso-8859-1";
 
-		private Configuration Configuration;
+		private Configuration configuration;
 
 		/// <summary>
 		/// The SSA Proxy Util - Holds the Proxy-Data for Connecting via the SSA with proxy
 		/// </summary>
-		private SSAProxyUtil SSAProxyUtil;
+		private SSAProxyUtil proxyUtil;
 
 		public HttpConnect()
 		{
@@ -31,8 +31,8 @@ namespace com.cylavex.Client
 		/// <param name="configuration">The configuration</param>
 		public HttpConnect(Configuration configuration)
 		{
-			this.Configuration = configuration;
-			SSAProxyUtil = new SSAProxyUtil();
+			this.configuration = configuration;
+			proxyUtil = new SSAProxyUtil();
 		}
 
 		public bool PolicyValidation(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
@@ -80,7 +80,7 @@ namespace com.cylavex.Client
 			request.KeepAlive = false; //This is a recommendation (new TCP connection is made for each request)
 
 			// Get proxy from the configuration.
-			WebProxy proxy = this.SSAProxyUtil.GetProxy(this.Configuration);
+			WebProxy proxy = this.proxyUtil.GetProxy(this.configuration);
 			if (proxy != null)
 			{
 				request.Proxy = proxy;
@@ -104,7 +104,7 @@ namespace com.cylavex.Client
 				stream.Write (encodedData, 0, encodedData.Length);
 			}
 			catch (Exception ex) {
-				SSAProxyUtil.ReportError(ex);
+				proxyUtil.ReportError(ex);
 				// The cause is folded into the message text, not kept as an inner exception.
 				throw new Exception ("Error in setting post data to stream" + ex.Message);
 			} finally {
@@ -134,7 +134,7 @@ namespace com.cylavex.Client
 				response = (HttpWebResponse) request.GetResponse();
 			}
 			catch (Exception ex) {
-				SSAProxyUtil.ReportError(ex);
+				proxyUtil.ReportError(ex);
 				throw;
 			}
 

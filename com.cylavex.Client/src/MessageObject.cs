@@ -267,14 +267,14 @@ namespace com.cylavex.Client
 			}
 
 			string url = ctx.config.GetAttribute ("CAPTUREURL");
-			string responseMsgType = GetAttribute ("MSGTYPE");
+			string msgType = GetAttribute ("MSGTYPE");
 			// The type is rewritten in place to "<type>Request" before sending, and the reply must
 			// be "<type>Response". Calling Execute twice on the same object therefore gives
 			// "<type>RequestRequest".
-			SetAttribute ("MSGTYPE", responseMsgType + "Request");
+			SetAttribute ("MSGTYPE", msgType + "Request");
 			
 			MessageObject responseMsg = ExchangeData (url, this);
-			ctx.CheckResponseMsgType (responseMsg, responseMsgType + "Response");
+			ctx.CheckResponseMsgType (responseMsg, msgType + "Response");
 			return responseMsg;
 		}
 		

@@ -262,11 +262,11 @@ namespace com.cylavex.Client.Cryptography
 			{
 				case PKCS1_PADDING_TYPE1 :
 					// padding of bytes: 0xFF, 0x00, plain message data
-					paddedBlock[0] = 0x1;
+					paddedBlock[0] = PKCS1_PADDING_TYPE1;
 					break;
 				case PKCS1_PADDING_TYPE2 :
 					// random padding of bytes: 0x00, 0x00, pseudorandom nonzero bytes until end
-					paddedBlock[0] = 0x2;
+					paddedBlock[0] = PKCS1_PADDING_TYPE2;
 					break;
 			}
 			int i = 1;
