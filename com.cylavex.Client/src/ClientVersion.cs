@@ -65,7 +65,7 @@ namespace com.cylavex.Client
 						// "Platform=Win32NT&OSVersionString=...&DotNetVersion=...", in
 						// query-string style.
 						sb.Append("Platform=" + os.Platform.ToString() );
-						sb.Append("&OSVersionString=" + os.VersionString.ToString() );
+						sb.Append("&OSVersionString=" + os.VersionString );
 						sb.Append("&DotNetVersion=").Append(System.Environment.Version.ToString());
 
 						xmlRequest.DocumentElement.SetAttribute("CLIENTENV",sb.ToString());							

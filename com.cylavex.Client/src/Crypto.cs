@@ -35,7 +35,7 @@ namespace com.cylavex.Client
 			for (int i=0;i<temp.Length;i++)
 			{
 				temp2[i*2] = temp[i];
-				temp2[i*2+1] = (byte)0;
+				temp2[i*2+1] = 0;
 			}
 			return temp2;
 		}
